@@ -95,6 +95,16 @@ namespace JalneNo {
         internal static Color Warning(bool night) { return night ? Color.FromArgb(255,105,76) : Color.Red; }
     }
 
+    // Flat command button drawn in the display palette, switched with NightMode.
+    internal sealed class CommandButton : Button {
+        private bool night = true;
+        public CommandButton() { FlatStyle = FlatStyle.Flat; UseVisualStyleBackColor = false; BackColor = Color.Black; Cursor = Cursors.Hand; NightMode = false; }
+        internal bool NightMode {
+            get { return night; }
+            set { if (night == value) return; night = value; ForeColor = DisplayPalette.Caption(value); FlatAppearance.BorderColor = night ? Color.FromArgb(65,16,13) : Color.FromArgb(37,65,69); FlatAppearance.MouseOverBackColor = night ? Color.FromArgb(40,9,8) : Color.FromArgb(16,46,55); }
+        }
+    }
+
     // One telemetry text item drawn at a fixed baseline.
     public sealed class AlignedIndicatorLabel : Label {
         public float Baseline { get; set; }
@@ -200,14 +210,16 @@ namespace JalneNo {
         private static TextMetric Metrics(Font font){
             string key=font.Name+":"+font.SizeInPoints.ToString("R",System.Globalization.CultureInfo.InvariantCulture)+":"+font.Style.ToString();
             // The static cache is shared between threads, hence the lock.
-            lock(cache){ TextMetric found; if(cache.TryGetValue(key,out found)) return found; IntPtr dc=CreateCompatibleDC(IntPtr.Zero), handle=IntPtr.Zero, previous=IntPtr.Zero;
-                // If the DC or GetTextMetrics fails, ascent and descent are rounded up from the
-                // design metrics.
-                try{handle=font.ToHfont(); previous=SelectObject(dc,handle); if(dc==IntPtr.Zero || !GetTextMetrics(dc,out found)){found.Ascent=(int)Math.Ceiling(AlignedIndicatorLabel.Ascent(font));found.Descent=(int)Math.Ceiling(AlignedIndicatorLabel.Descent(font));}}
+            lock(cache){ TextMetric found; if(cache.TryGetValue(key,out found)) return found; IntPtr dc=IntPtr.Zero, handle=IntPtr.Zero, previous=IntPtr.Zero;
+                // If gdi32 is missing, or the DC or GetTextMetrics fails, ascent and descent are
+                // rounded up from the design metrics.
+                try{dc=CreateCompatibleDC(IntPtr.Zero); handle=font.ToHfont(); previous=SelectObject(dc,handle); if(dc==IntPtr.Zero || !GetTextMetrics(dc,out found)) found=DesignMetrics(font);}
+                catch(Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException){found=DesignMetrics(font);}
                 finally{if(previous!=IntPtr.Zero)SelectObject(dc,previous);if(handle!=IntPtr.Zero)DeleteObject(handle);if(dc!=IntPtr.Zero)DeleteDC(dc);}
                 // Clearing at 128 entries keeps the cache bounded when many scaled sizes are used.
                 if(cache.Count>=128) cache.Clear(); cache[key]=found; return found; }
         }
+        private static TextMetric DesignMetrics(Font font){TextMetric found=new TextMetric();found.Ascent=(int)Math.Ceiling(AlignedIndicatorLabel.Ascent(font));found.Descent=(int)Math.Ceiling(AlignedIndicatorLabel.Descent(font));return found;}
         internal static int Ascent(Font font){return Metrics(font).Ascent;}
         internal static int Descent(Font font){return Metrics(font).Descent;}
     }

@@ -1,11 +1,12 @@
 using System;
 using System.IO;
 using System.IO.Ports;
+using System.Threading;
 
 namespace JalneNo {
     /// <summary>
-    /// In SystemUsbPort, Received and Failed are raised from SerialPort's event thread, not the UI
-    /// thread.
+    /// In SystemUsbPort, Received and Failed are raised from SerialPort's event thread (or, under
+    /// Mono, its reader thread), not the UI thread.
     /// </summary>
     public interface IUsbPort : IDisposable {
         event Action<string> Received;
@@ -41,6 +42,10 @@ namespace JalneNo {
 
     internal sealed class SystemUsbPort : IUsbPort {
 		readonly SerialPort port;
+		// Mono never raises DataReceived, so there one reader thread polls for the port's whole
+		// life. Reads, Close and Dispose share readGate, so no read meets a port being closed.
+		readonly object readGate = new object();
+		volatile bool disposed;
         public event Action<string> Received;
         public event Action<Exception> Failed;
 		public bool IsOpen { get { return port.IsOpen; } }
@@ -51,6 +56,14 @@ namespace JalneNo {
 			};
 			port.DataReceived += OnData;
 			port.ErrorReceived += OnError;
+			if (Type.GetType("Mono.Runtime") != null) new Thread(Poll) { IsBackground = true, Name = "USB reader" }.Start();
+		}
+		void Poll() {
+			while (!disposed) {
+				try { lock (readGate) if (!disposed && port.IsOpen && port.BytesToRead > 0) OnData(port, null); }
+				catch (Exception ex) when (UsbSession.IsPortError(ex)) { Failed?.Invoke(ex); }
+				Thread.Sleep(20);
+			}
 		}
 		void OnData(object sender, SerialDataReceivedEventArgs e) {
 			try {
@@ -72,14 +85,14 @@ namespace JalneNo {
 		}
 		public void Open() { port.Open(); }
 		public void Write(string command) { port.Write(command); }
-		public void Close() { port.Close(); }
+		public void Close() { lock (readGate) port.Close(); }
 		/// <summary>
 		/// Handlers are unhooked before disposal so no event arrives after Dispose.
 		/// </summary>
 		public void Dispose() {
 			port.DataReceived -= OnData;
 			port.ErrorReceived -= OnError;
-			port.Dispose();
+			lock (readGate) { disposed = true; port.Dispose(); }
 		}
     }
 }

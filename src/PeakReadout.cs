@@ -34,6 +34,9 @@ internal sealed class CurrentAverage {
  public void Reset(){average=previousInput=previousTime=0;initialized=false;}
 }
 
+/// <summary>One forward and reflected power reading at a time in seconds.</summary>
+internal struct PowerSample{public double Time,Forward,Reflected;public bool Valid;}
+
 /// <summary>Rolling history of forward and reflected power samples.</summary>
 internal sealed class TransmissionHistory {
  /// <summary>

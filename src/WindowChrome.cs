@@ -50,7 +50,7 @@ namespace JalneNo
         internal static void ApplyNativeColorsWhenShown(Form form, bool colorCaption) { form.Shown += (sender, e) => { if (form.IsDisposed || !form.IsHandleCreated) return; int border = BorderColor.R | (BorderColor.G << 8) | (BorderColor.B << 16); int caption = 0; try { DwmSetWindowAttribute(form.Handle, DwmwaBorderColor, ref border, sizeof(int)); if (colorCaption) DwmSetWindowAttribute(form.Handle, DwmwaCaptionColor, ref caption, sizeof(int)); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { } catch (ExternalException) { } }; }
 
         // Mouse captures can be lost or initiated from a non-window child.
-        internal static void BeginDrag(Form? form) { if (form == null || !form.IsHandleCreated) return; _ = ReleaseCapture(); _ = SendMessage(form.Handle, WmSyscommand, (IntPtr)(ScMove + HtCaption), IntPtr.Zero); }
+        internal static void BeginDrag(Form? form) { if (form == null || !form.IsHandleCreated) return; try { _ = ReleaseCapture(); _ = SendMessage(form.Handle, WmSyscommand, (IntPtr)(ScMove + HtCaption), IntPtr.Zero); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { } }
 
         // A resize handle for borderless resizable windows. The panel paints its
         // white edge; its Tag holds the edge flags.
@@ -86,6 +86,8 @@ namespace JalneNo
 
         protected override void Dispose(bool disposing) { if (disposing && frame != null) { frame.Dispose(); frame = null; } base.Dispose(disposing); }
     }
+
+    internal enum WindowCaptionGlyph { Minimize, Maximize, Close }
 
     // Flat caption button that paints its own minimize, maximize/restore or close glyph.
     internal sealed class WindowCaptionButton : Button
