@@ -146,7 +146,7 @@ internal sealed class SubscriptionDialog : ChromeDialog {
           // stays disabled.
           Login=SubscriptionUi.Parse(auth); password.Clear();
         }
-        var station=await api.Request("stations",new{id=CallSign},Login.Token);
+        var station=await api.Request("stations",new{name=CallSign},Login.Token);
         if(IsDisposed)return;
         Login.StationId=RemoteJson.Text(station,"id");
         var account=await api.Request("account",null,Login.Token);

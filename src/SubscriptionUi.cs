@@ -11,7 +11,7 @@ namespace JalneNo {
         readonly Label modePrompt = new Label { Text = "Choose a connection mode...", ForeColor = Color.Gray, BackColor = Color.FromArgb(15,24,28), TextAlign = ContentAlignment.MiddleLeft, AutoSize = false, Cursor = Cursors.Hand };
         internal RemoteOptions Options { get; private set; }
         internal RemoteLogin Login { get; private set; }
-        readonly string serverAddress = "https://remote-service.example";
+        readonly string serverAddress;
         readonly TextBox username = new TextBox(), password = new TextBox { UseSystemPasswordChar = true }, station = new TextBox();
         readonly Panel content; readonly Label help = new Label(), state = new Label { AutoSize = false, AutoEllipsis = true, ForeColor = Color.LightSkyBlue };
         readonly Dictionary<string, Label> rowLabels = new Dictionary<string, Label>();
@@ -22,6 +22,7 @@ namespace JalneNo {
         internal RemoteAccessDialog(RemoteOptions options) {
             Text = "Mercury Remote"; ContentSize = new Size(560, 305); ForeColor = Color.Silver; Font = new Font("Segoe UI", 10);
             content = ContentPanel;
+            serverAddress = options.Server;
             // The default name "Mercury LUX" is shown as the username instead.
             username.Text = options.Username; station.Text = options.StationName == "Mercury LUX" ? options.Username : options.StationName;
             modeChoice.Items.AddRange(new object[] { "USB Only", "Share My MERCURY LUX", "Connect to My MERCURY LUX" });
