@@ -53,6 +53,7 @@ namespace JalneNo {
         private Point pointerStart;
         private Rectangle boundsStart;
         private InteractiveResizePreview? preview;
+        private Rectangle? restoreBounds;
 
         internal MainWindow() {
             FormBorderStyle = FormBorderStyle.None;
@@ -69,7 +70,12 @@ namespace JalneNo {
                 control.MouseDown += BeginPointer; control.MouseMove += MovePointer; control.MouseUp += EndPointer;
             }
             minimize.Click += delegate { WindowState = FormWindowState.Minimized; };
-            maximize.Click += delegate { WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; maximize.Restore = WindowState == FormWindowState.Maximized; };
+            // Maximize fills the screen's working area, which a borderless window's own Maximized
+            // state would not respect; the bounds before it are kept for restore.
+            maximize.Click += delegate {
+                if (restoreBounds == null) { restoreBounds = Bounds; Bounds = Screen.FromControl(this).WorkingArea; } else { Bounds = restoreBounds.Value; restoreBounds = null; }
+                maximize.Restore = restoreBounds != null;
+            };
             close.Click += delegate { Close(); };
             forwardBar.ThemeIndex = reflectedBar.ThemeIndex = int.Parse(settings[20]);
             analog.ThemeIndex = int.Parse(settings[19]);
@@ -155,7 +161,7 @@ namespace JalneNo {
         }
 
         private void BeginPointer(object sender, MouseEventArgs e) {
-            if (e.Button != MouseButtons.Left || WindowState != FormWindowState.Normal) return;
+            if (e.Button != MouseButtons.Left || restoreBounds != null) return;
             Control grip = (Control)sender;
             edges = grip.Tag is int flags ? flags : 0;
             pointerStart = Cursor.Position; boundsStart = Bounds;
@@ -340,7 +346,7 @@ namespace JalneNo {
         protected override void OnFormClosing(FormClosingEventArgs e) {
             base.OnFormClosing(e);
             timer.Stop();
-            Size size = WindowState == FormWindowState.Normal ? Size : RestoreBounds.Size;
+            Size size = (restoreBounds ?? (WindowState == FormWindowState.Normal ? Bounds : RestoreBounds)).Size;
             settings[26] = size.Width.ToString(CultureInfo.InvariantCulture); settings[27] = size.Height.ToString(CultureInfo.InvariantCulture);
             AppSettings.Write(settings);
             if (remote != null) { RemoteClient old = remote; remote = null; old.Dispose(); }

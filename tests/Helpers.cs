@@ -46,6 +46,8 @@ namespace JalneNo.Tests {
             AppSettings.Write(AppSettings.Read());
             File.Delete(Settings + ".bak"); File.Delete(Settings);
             string[] settings = AppSettings.Read();
+            // No window in a test opens one of this machine's own serial ports.
+            settings[0] = Path.Combine(AppSettings.SettingsDirectory, "no-port");
             foreach (var change in changes) settings[change.index] = change.value;
             AppSettings.Write(settings);
             File.Delete(Settings + ".bak");
@@ -81,6 +83,7 @@ namespace JalneNo.Tests {
             ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Files.Root, "stubs", "relay", "bin", "Release", "net10.0", "Relay.dll") + "\" --urls " + Server.TrimEnd('/')) { UseShellExecute = false };
             start.EnvironmentVariables["RELAY_GRANT_KEY"] = key;
             start.EnvironmentVariables.Remove("LD_PRELOAD");
+            start.EnvironmentVariables["Logging__LogLevel__Default"] = "Warning";
             process = Process.Start(start);
             if (!Ui.Pump(() => { try { using (WebClient client = new WebClient()) return client.DownloadString(Server + "health").Contains("ok"); } catch (WebException) { return false; } }, 30000)) throw new TimeoutException("relay stand-in");
         }
