@@ -137,7 +137,7 @@ namespace JalneNo {
             string[] full={"SWR",swr,"|","DRAIN",drain,"A","|",status};
             // Slots are measured from this fixed sample instead of the live values, so positions
             // do not jump as readings change.
-            string[] probe={"SWR","9.99","|","DRAIN","100.0","A","|","NO DATA"};
+            string[] probe={"SWR","9.99","|","DRAIN","100.0","A","|","TRANSMIT"};
             // Without a status, the trailing separator and status are not drawn.
             int count=string.IsNullOrEmpty(status)?6:8;
             float scale=1;
