@@ -264,10 +264,10 @@ namespace JalneNo {
             string name = settings[0].Length > 0 ? settings[0] : SerialPort.GetPortNames().FirstOrDefault();
             if (string.IsNullOrEmpty(name)) { ShowConnection("Disconnected"); return; }
             UsbSession? session = null;
-            session = new UsbSession(new SystemUsbPort(name, int.Parse(settings[1])), Received, error => OnUiThread(delegate { UsbFailed(session, error); }));
-            usb = session;
-            ShowConnection("Connecting to " + name + "...");
             try {
+                session = new UsbSession(new SystemUsbPort(name, int.Parse(settings[1])), Received, error => OnUiThread(delegate { UsbFailed(session, error); }));
+                usb = session;
+                ShowConnection("Connecting to " + name + "...");
                 await session.ConnectAsync();
                 if (usb == session) ShowConnection("USB " + name + " at " + settings[1] + " baud");
             } catch (OperationCanceledException) {
