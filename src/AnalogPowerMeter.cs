@@ -25,10 +25,9 @@ public sealed class AnalogPowerMeter : Control {
  }
  public void SetLevel(double value,double heldPeak,bool active){
   // An inactive meter rests at zero with no peak. Unchanged values skip the repaint.
-  double nextLevel=active?Clamp(value):0,nextPeak=active?Clamp(heldPeak):0;if(nextLevel==level&&nextPeak==peak)return;
+  double nextLevel=active?PowerBarMeter.Clamp(value):0,nextPeak=active?PowerBarMeter.Clamp(heldPeak):0;if(nextLevel==level&&nextPeak==peak)return;
   level=nextLevel;peak=nextPeak;Invalidate();
  }
- static double Clamp(double value){if(double.IsNaN(value)||double.IsInfinity(value))return 0;return Math.Max(0,Math.Min(1,value));}
  protected override void OnKeyDown(KeyEventArgs e){
   // Space and Enter act as a click because the control can take focus.
   if(e.KeyCode==Keys.Space||e.KeyCode==Keys.Return){OnClick(EventArgs.Empty);e.Handled=true;e.SuppressKeyPress=true;} base.OnKeyDown(e);
@@ -44,7 +43,7 @@ public sealed class AnalogPowerMeter : Control {
   using(Brush brush=new SolidBrush(face))g.FillRectangle(brush,2,2,Width-4,Height-4);
   // The arc is 2r*cos(40) = 1.53r wide and rises r above the pivot; the drawing is centred.
   float radius=Math.Max(10,Math.Min((Width-24)/1.53f,Height-24));PointF pivot=new PointF(Width/2f,(Height+radius)/2f);
-  using(Pen pen=new Pen(ink,Math.Max(1,radius/80)))using(Font font=MonitorArt.Font(radius/9))using(Brush text=new SolidBrush(ink)){
+  using(Pen pen=new Pen(ink,Math.Max(1,radius/80)))using(Font font=MonitorArt.Font(radius/9)){
    g.DrawArc(pen,pivot.X-radius,pivot.Y-radius,radius*2,radius*2,220,100);
    // Minor ticks every 100 W; every fifth is long and labelled.
    for(int watts=0;watts<=FullScale;watts+=100){

@@ -249,12 +249,13 @@ namespace JalneNo {
             analog.SetLevel(forward / 1650, forwardHeld / 1650, fresh);
             forwardText.Text = "FWD " + forwardShown + " W";
             reflectedText.Text = "REF " + reflectedShown + " W";
-            temperatureText.Text = "TEMP " + temperature + " °" + unit;
+            string temperatureShown = "TEMP " + temperature + " °" + unit;
+            temperatureText.Text = temperatureShown;
             ssb.Temperature = temperature; ssb.TemperatureUnit = "°" + unit;
             strip.Text = "SWR " + swr + " | DRAIN " + (fresh ? amperes.ToString("0.0", CultureInfo.InvariantCulture) : "--") + "A | " + state;
             connectionText.Text = connection;
             operate.Text = live && status![5] == 1 ? "STANDBY" : "OPERATE";
-            compact.SetData(forwardShown, reflectedShown, "TEMP " + temperature + " °" + unit, state, connection, night, sending, fault, now);
+            compact.SetData(forwardShown, reflectedShown, temperatureShown, state, connection, night, sending, fault, now);
         }
 
         private void ShowConnection(string text) { connection = text; UpdateReadings(); }
@@ -308,7 +309,7 @@ namespace JalneNo {
 
         // RemoteAccessDialog's result: USB Only, Share (host) or Connect (remote).
         internal async Task ApplyRemote(RemoteOptions options, RemoteLogin login) {
-            if (remote != null) { RemoteClient old = remote; remote = null; old.Dispose(); }
+            if (remote != null) DropRemote(remote);
             mode = options.Mode;
             if (mode == "remote") await StopUsb(); else if (usb == null) StartUsb();
             if (mode == "local") return;
@@ -325,10 +326,12 @@ namespace JalneNo {
 
         private void RemoteLost(RemoteClient client, string error) {
             if (remote != client) return;
-            remote = null;
-            client.Dispose();
+            DropRemote(client);
             ShowConnection("Relay link lost: " + error);
         }
+
+        // Cleared first, so the Lost that Dispose raises finds the client already gone.
+        private void DropRemote(RemoteClient client) { remote = null; client.Dispose(); }
 
         private async void RemoteMessage(RemoteClient client, Dictionary<string, object> data) {
             string type = RemoteJson.Text(data, "type");
@@ -349,7 +352,7 @@ namespace JalneNo {
             Size size = (restoreBounds ?? (WindowState == FormWindowState.Normal ? Bounds : RestoreBounds)).Size;
             settings[26] = size.Width.ToString(CultureInfo.InvariantCulture); settings[27] = size.Height.ToString(CultureInfo.InvariantCulture);
             AppSettings.Write(settings);
-            if (remote != null) { RemoteClient old = remote; remote = null; old.Dispose(); }
+            if (remote != null) DropRemote(remote);
             StopUsb().Wait(2000);
         }
     }

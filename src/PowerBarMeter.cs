@@ -46,7 +46,7 @@ public sealed class PowerBarMeter : Control {
  /// <summary>
  /// NaN and infinity read as empty. Everything else is held to 0..1.
  /// </summary>
- static double Clamp(double value){if(double.IsNaN(value)||double.IsInfinity(value))return 0;return Math.Max(0,Math.Min(1,value));}
+ internal static double Clamp(double value){if(double.IsNaN(value)||double.IsInfinity(value))return 0;return Math.Max(0,Math.Min(1,value));}
  static Color PaletteColor(int theme,double position){
   // Picks the segment between two stops and the position within it. For example, 0.65 falls
   // between .50 and .80, giving fraction 0.5. Position 1 gives fraction 1 and so the last colour.

@@ -33,17 +33,13 @@ class Amplifier:
         elif text in ("21", "20"):
             self.operate = text == "21"
 
-    def forward(self, now):
-        # Transmits for the first 2.5 s of every 4 s, with a speech-like envelope.
-        phase = (now - self.started) % 4.0
-        if not self.operate or phase >= 2.5:
-            return 0.0
-        return 1200 * abs(math.sin(2 * math.pi * 1.3 * phase)) * (0.6 + 0.4 * math.sin(2 * math.pi * 0.37 * phase))
-
     def step(self, now, seconds):
-        forward = self.forward(now)
-        transmitting = self.operate and (now - self.started) % 4.0 < 2.5
+        # In OPERATE it transmits for the first 2.5 s of every 4 s, with a speech-like envelope.
+        phase = (now - self.started) % 4.0
+        transmitting = self.operate and phase < 2.5
+        forward = 0.0
         if transmitting:
+            forward = 1200 * abs(math.sin(2 * math.pi * 1.3 * phase)) * (0.6 + 0.4 * math.sin(2 * math.pi * 0.37 * phase))
             self.temperature = min(70.0, self.temperature + 0.8 * seconds)
         else:
             self.temperature -= (self.temperature - 30.0) * 0.05 * seconds

@@ -97,9 +97,12 @@ namespace JalneNo.Tests {
             }
         }
 
+        /// <summary>A RemoteApi request run off the test's UI thread, so waiting on it cannot block its own continuation.</summary>
+        internal System.Threading.Tasks.Task<Dictionary<string, object>> Call(string path, object body, string token) { return System.Threading.Tasks.Task.Run(async () => { using (RemoteApi api = new RemoteApi(Server)) return await api.Request(path, body, token); }); }
+
         /// <summary>Registers an account through RemoteApi and returns its login.</summary>
         internal RemoteLogin Register(string username, string password = "correct horse battery") {
-            using (RemoteApi api = new RemoteApi(Server)) return SubscriptionUi.Parse(System.Threading.Tasks.Task.Run(() => api.Request("auth/register", new { username, password, email = username + "@example.org" })).Result);
+            return SubscriptionUi.Parse(Call("auth/register", new { username, password, email = username + "@example.org" }, null).Result);
         }
 
         public void Dispose() { process.Kill(); process.Dispose(); }

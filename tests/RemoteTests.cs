@@ -16,7 +16,6 @@ namespace JalneNo.Tests {
         RemoteOptions Options(string username) { return new RemoteOptions { Server = relay.Server, Username = username }; }
         static TextBox[] Boxes(Form form) { return Ui.All(form).OfType<TextBox>().ToArray(); }
         static Label State(Form form) { return Ui.Find<Label>(form, label => label.ForeColor == Color.LightSkyBlue && !(label is LinkLabel)); }
-        static Task<Dictionary<string, object>> Call(string server, string path, object body, string token) { return Task.Run(async () => { using (RemoteApi api = new RemoteApi(server)) return await api.Request(path, body, token); }); }
 
         RemoteAccessDialog SignIn(string username, string password = Password) {
             Ui.Begin();
@@ -55,7 +54,7 @@ namespace JalneNo.Tests {
                 Assert.True(Ui.Pump(() => State(dialog).Text == "Signed out."));
                 Assert.Null(RemoteSessionStore.Read(Options("ham1")));
                 Assert.True(Ui.Button(dialog, "LOGIN").Visible);
-                Assert.Throws<AggregateException>(() => Call(relay.Server, "account", null, token).Result);
+                Assert.Throws<AggregateException>(() => relay.Call("account", null, token).Result);
             }
         }
 
@@ -111,14 +110,14 @@ namespace JalneNo.Tests {
                 save.PerformClick();
                 Assert.True(Ui.Pump(() => dialog.DialogResult == DialogResult.OK), state.Text);
             }
-            Assert.Throws<AggregateException>(() => Call(relay.Server, "account", null, login.Token).Result);
-            Assert.NotEmpty(RemoteJson.Text(Call(relay.Server, "auth/login", new { username = "ham4", password = "another long password" }, null).Result, "token"));
+            Assert.Throws<AggregateException>(() => relay.Call("account", null, login.Token).Result);
+            Assert.NotEmpty(RemoteJson.Text(relay.Call("auth/login", new { username = "ham4", password = "another long password" }, null).Result, "token"));
         }
 
         [Fact]
         public void HostAndRemoteShareTheAmplifier() {
             RemoteLogin owner = relay.Register("ham5");
-            Call(relay.Server, "stations", new { name = "DL5XYZ" }, owner.Token).Wait();
+            relay.Call("stations", new { name = "DL5XYZ" }, owner.Token).Wait();
             relay.Grant("ham5");
             using (Amplifier amplifier = new Amplifier()) {
                 Files.WriteSettings((0, amplifier.Port));

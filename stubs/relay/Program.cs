@@ -36,7 +36,7 @@ app.MapPost("/auth/login", (JsonObject body) => {
             ? Results.Ok(relay.Login(account)) : Error(401, "Wrong username or password.");
     }
 });
-app.MapPost("/auth/logout", (HttpRequest request) => { lock (relay) relay.Tokens.Remove(Bearer(request)); return Results.Ok(new { ok = true }); });
+app.MapPost("/auth/logout", (HttpRequest request) => { lock (relay) relay.Tokens.Remove(Relay.Bearer(request)); return Results.Ok(new { ok = true }); });
 app.MapPost("/auth/request-reset", () => Results.Ok(new { message = "If the username and recovery email match an account, a reset link has been sent." }));
 app.MapGet("/account", (HttpRequest request) => relay.Signed(request, account => Results.Ok(new {
     username = account.Username, email = account.Email, paidUntil = account.PaidUntil,
@@ -89,7 +89,6 @@ app.Map("/live", async context => {
 app.Run();
 
 static string Text(JsonObject body, string key) { return body[key] is JsonValue value && value.TryGetValue(out string? text) ? text : ""; }
-static string Bearer(HttpRequest request) { string header = request.Headers.Authorization.ToString(); return header.StartsWith("Bearer ") ? header.Substring(7) : ""; }
 static IResult Error(int status, string error) { return Results.Json(new { error }, statusCode: status); }
 
 sealed class Account {
@@ -122,6 +121,7 @@ sealed class Relay {
     public readonly Dictionary<string, Session> Tokens = new Dictionary<string, Session>();
     readonly List<Peer> peers = new List<Peer>();
     public static long Now() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
+    public static string Bearer(HttpRequest request) { string header = request.Headers.Authorization.ToString(); return header.StartsWith("Bearer ") ? header.Substring(7) : ""; }
 
     public object Login(Account account) {
         string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
@@ -133,7 +133,7 @@ sealed class Relay {
     Account? Find(string token) { lock (this) return Tokens.TryGetValue(token, out Session? session) && session.Expires > Now() ? session.Account : null; }
 
     public IResult Signed(HttpRequest request, Func<Account, IResult> action) {
-        Account? account = Find(request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+        Account? account = Find(Bearer(request));
         if (account == null) return Results.Json(new { error = "Sign in again." }, statusCode: 401);
         lock (this) return action(account);
     }
