@@ -17,9 +17,9 @@ namespace JalneNo {
 		internal bool NightMode { get; set; }
 
 		protected override void OnPaint(PaintEventArgs e) {
-			// Below 4 px, the 4 and 6 px margins used in the scale would leave no room or a
-			// negative size.
-			if (Width < 4 || Height < 4 || string.IsNullOrEmpty(Text)) return;
+			// At 4 px wide or 6 px high or less, the 4 and 6 px margins used in the scale would
+			// leave no room or a negative size.
+			if (Width <= 4 || Height <= 6 || string.IsNullOrEmpty(Text)) return;
 			Graphics g = e.Graphics;
 			g.SmoothingMode = SmoothingMode.AntiAlias;
 			using (GraphicsPath path = new GraphicsPath())
