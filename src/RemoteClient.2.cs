@@ -61,9 +61,9 @@ namespace JalneNo {
             sendTask = Task.Run(delegate { return SendLoop(); });
             Observe(receiveTask); Observe(sendTask);
             Queue(new { type = "auth", token = login.Token, stationId = login.StationId, role = options.Mode });
-            // The delay shares the stop token, so a Fail during sign-in ends the wait early. The
-            // following await then rethrows the fault stored in ready.
-            if (await Task.WhenAny(ready.Task, Task.Delay(10000, stop.Token)) != ready.Task) throw new TimeoutException("Remote server did not complete sign-in.");
+            // The delay shares the stop token, so a Fail during sign-in ends the wait early. Fail
+            // faults ready before it cancels, so the following await rethrows that fault.
+            if (await Task.WhenAny(ready.Task, Task.Delay(10000, stop.Token)) != ready.Task && !ready.Task.IsCompleted) throw new TimeoutException("Remote server did not complete sign-in.");
             await ready.Task;
         }
 

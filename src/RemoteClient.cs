@@ -139,8 +139,8 @@ namespace JalneNo {
      if(text.Length>65536)throw new IOException("Server response is too large.");
      System.Collections.Generic.Dictionary<string,object> value=RemoteJson.Decode(text);
      // The body is parsed before the status is checked, so an error reply that is not JSON throws
-     // from the parser instead.
-     if(!response.IsSuccessStatusCode)throw new IOException(RemoteJson.Text(value,"error"));
+     // from the parser instead. An empty error body parses to null, and the reason phrase is shown.
+     if(!response.IsSuccessStatusCode)throw new IOException(value==null?response.ReasonPhrase:RemoteJson.Text(value,"error"));
      return value;
     }
    }

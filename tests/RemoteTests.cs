@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -112,6 +114,35 @@ namespace JalneNo.Tests {
             }
             Assert.Throws<AggregateException>(() => relay.Call("account", null, login.Token).Result);
             Assert.NotEmpty(RemoteJson.Text(relay.Call("auth/login", new { username = "ham4", password = "another long password" }, null).Result, "token"));
+        }
+
+        [Fact]
+        public void ARefusedSignInShowsTheRelaysReason() {
+            using (MainWindow window = MainWindowTests.Open()) {
+                // The refusal races the end of the link, so it is tried a few times.
+                for (int attempt = 0; attempt < 10; attempt++) {
+                    Task applied = window.ApplyRemote(new RemoteOptions { Server = relay.Server, Mode = "remote" }, new RemoteLogin { Token = "expired" });
+                    Assert.True(Ui.Pump(() => applied.IsCompleted));
+                    Assert.Equal("Relay link lost: Sign in again.", MainWindowTests.Connection(window));
+                }
+                window.Close();
+            }
+        }
+
+        [Fact]
+        public void AnErrorStatusWithAnEmptyBodyIsAnIOError() {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string server = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using (HttpListener gateway = new HttpListener()) {
+                gateway.Prefixes.Add(server);
+                gateway.Start();
+                Task.Run(() => { HttpListenerContext context = gateway.GetContext(); context.Response.StatusCode = 502; context.Response.Close(); });
+                Task<Dictionary<string, object>> request = Task.Run(async () => { using (RemoteApi api = new RemoteApi(server)) return await api.Request("account", null, "token"); });
+                IOException error = Assert.IsType<IOException>(Assert.Throws<AggregateException>(() => request.Result).InnerException);
+                Assert.Equal("Bad Gateway", error.Message);
+            }
         }
 
         [Fact]

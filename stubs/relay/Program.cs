@@ -146,7 +146,8 @@ sealed class Relay {
             string error = auth == null || (string?)auth["type"] != "auth" || account == null ? "Sign in again."
                 : account.PaidUntil <= Now() ? "Remote access requires an active subscription."
                 : account.StationId == null || (string?)auth["stationId"] != account.StationId ? "Share the amplifier station first." : "";
-            if (error != "") { await peer.Send(new JsonObject { ["type"] = "error", ["error"] = error }); return; }
+            // The client ends the link on the error; aborting first could drop the error unread.
+            if (error != "") { await peer.Send(new JsonObject { ["type"] = "error", ["error"] = error }); await Receive(peer); return; }
             peer.StationId = account!.StationId!;
             peer.Role = (string?)auth!["role"] == "host" ? "host" : "remote";
             lock (this) peers.Add(peer);
