@@ -109,12 +109,13 @@ namespace JalneNo {
             saveCallSign.Enabled = false;
             try {
                 using (RemoteApi api = new RemoteApi(options.Server)) {
-                    // The trimmed text is sent here and stored below. Both must use the same
-                    // trimming so the local name matches the server's.
-                    Dictionary<string, object> result = await api.Request("stations", new { name = callSign.Text.Trim() }, login.Token);
+                    // The trimmed text is taken once, then sent here and stored below, so the local
+                    // name matches the server's even if the box is edited while the request runs.
+                    string name = callSign.Text.Trim();
+                    Dictionary<string, object> result = await api.Request("stations", new { name }, login.Token);
                     if (IsDisposed) return;
                     login.StationId = RemoteJson.Text(result, "id");
-                    options.StationName = callSign.Text.Trim();
+                    options.StationName = name;
                     status.Text = "Call Sign updated.";
                 }
             } catch (Exception ex) {
