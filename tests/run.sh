@@ -12,7 +12,7 @@ profile="$(mktemp -d)"
 # Xvfb picks a free display itself and writes its number once it accepts clients.
 Xvfb -displayfd 3 -screen 0 1280x800x24 -nolisten tcp 3>"$profile/display" 2>/dev/null &
 xvfb=$!
-trap 'kill $xvfb; rm -rf "$profile"' EXIT
+trap 'kill $xvfb; wait $xvfb; rm -rf "$profile"' EXIT
 while [ ! -s "$profile/display" ]; do sleep 0.1; done
 DISPLAY=":$(cat "$profile/display")" HOME="$profile" XDG_DATA_HOME="$profile/data" LD_PRELOAD="$PWD/stubs/ptyshim.so" \
   mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/net48/JalneNo.Tests.dll -parallel none "$@"
