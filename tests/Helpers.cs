@@ -77,15 +77,20 @@ namespace JalneNo.Tests {
         readonly string key = Guid.NewGuid().ToString("N");
         readonly Process process;
         public Relay() {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start(); int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-            Server = "http://127.0.0.1:" + port + "/";
+            Server = FreeAddress();
             ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Files.Root, "stubs", "relay", "bin", "Release", "net10.0", "Relay.dll") + "\" --urls " + Server.TrimEnd('/')) { UseShellExecute = false };
             start.EnvironmentVariables["RELAY_GRANT_KEY"] = key;
             start.EnvironmentVariables.Remove("LD_PRELOAD");
             start.EnvironmentVariables["Logging__LogLevel__Default"] = "Warning";
             process = Process.Start(start);
             if (!Ui.Pump(() => { try { using (WebClient client = new WebClient()) return client.DownloadString(Server + "health").Contains("ok"); } catch (WebException) { return false; } }, 30000)) throw new TimeoutException("relay stand-in");
+        }
+
+        /// <summary>A local address on a port that nothing listens on yet.</summary>
+        internal static string FreeAddress() {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(); int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            return "http://127.0.0.1:" + port + "/";
         }
 
         /// <summary>The stand-in's own grant of paid access; nothing but a test calls it.</summary>
@@ -98,7 +103,8 @@ namespace JalneNo.Tests {
         }
 
         /// <summary>A RemoteApi request run off the test's UI thread, so waiting on it cannot block its own continuation.</summary>
-        internal System.Threading.Tasks.Task<Dictionary<string, object>> Call(string path, object body, string token) { return System.Threading.Tasks.Task.Run(async () => { using (RemoteApi api = new RemoteApi(Server)) return await api.Request(path, body, token); }); }
+        internal System.Threading.Tasks.Task<Dictionary<string, object>> Call(string path, object body, string token) { return Call(Server, path, body, token); }
+        internal static System.Threading.Tasks.Task<Dictionary<string, object>> Call(string server, string path, object body, string token) { return System.Threading.Tasks.Task.Run(async () => { using (RemoteApi api = new RemoteApi(server)) return await api.Request(path, body, token); }); }
 
         /// <summary>Registers an account through RemoteApi and returns its login.</summary>
         internal RemoteLogin Register(string username, string password = "correct horse battery") {

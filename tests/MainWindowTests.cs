@@ -64,7 +64,7 @@ namespace JalneNo.Tests {
                 using (GradientTitleLabel title = new GradientTitleLabel { Text = "DL5XYZ", Font = new Font("Arial", 18f, FontStyle.Bold), Size = size })
                 using (Bitmap bitmap = new Bitmap(size.Width, size.Height))
                 using (Graphics g = Graphics.FromImage(bitmap)) {
-                    title.GetType().GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(title, new object[] { new PaintEventArgs(g, new Rectangle(Point.Empty, size)) });
+                    Raise(title, "OnPaint", new PaintEventArgs(g, new Rectangle(Point.Empty, size)));
                     Assert.True(Enumerable.Range(0, size.Width * size.Height).All(i => bitmap.GetPixel(i % size.Width, i / size.Width).A == 0), size.ToString());
                 }
         }

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -131,15 +130,12 @@ namespace JalneNo.Tests {
 
         [Fact]
         public void AnErrorStatusWithAnEmptyBodyIsAnIOError() {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string server = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            string server = Relay.FreeAddress();
             using (HttpListener gateway = new HttpListener()) {
                 gateway.Prefixes.Add(server);
                 gateway.Start();
                 Task.Run(() => { HttpListenerContext context = gateway.GetContext(); context.Response.StatusCode = 502; context.Response.Close(); });
-                Task<Dictionary<string, object>> request = Task.Run(async () => { using (RemoteApi api = new RemoteApi(server)) return await api.Request("account", null, "token"); });
+                Task<Dictionary<string, object>> request = Relay.Call(server, "account", null, "token");
                 IOException error = Assert.IsType<IOException>(Assert.Throws<AggregateException>(() => request.Result).InnerException);
                 Assert.Equal("Bad Gateway", error.Message);
             }
