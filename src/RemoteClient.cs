@@ -1,154 +1,169 @@
 using System;
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Authentication;
-using System.Security.Cryptography;
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 
 namespace JalneNo {
- internal static class RemoteJson {
-  internal static string Encode(object value){
-   return new JavaScriptSerializer().Serialize(value);
-  }
-  internal static System.Collections.Generic.Dictionary<string,object> Decode(string value){
-   // Same 65536 limit that Request enforces before parsing.
-   var serializer=new JavaScriptSerializer();serializer.MaxJsonLength=65536;
-   return serializer.Deserialize<System.Collections.Generic.Dictionary<string,object>>(value);
-  }
-  internal static string Text(System.Collections.Generic.Dictionary<string,object> value,string key){
-   object item;
-   return value.TryGetValue(key,out item)&&item!=null
-    ?Convert.ToString(item,System.Globalization.CultureInfo.InvariantCulture):"";
-  }
-  internal static long Number(System.Collections.Generic.Dictionary<string,object> value,string key){
-   long result;
-   // A missing or non-numeric field reads as 0.
-   return long.TryParse(Text(value,key),out result)?result:0;
-  }
-  internal static bool Flag(System.Collections.Generic.Dictionary<string,object> value,string key){
-   // A JSON true converts to "True", so boolean true and the string "true" both match.
-   return Text(value,key).Equals("True",StringComparison.OrdinalIgnoreCase);
-  }
-  internal static Uri BaseUri(string text){
-   Uri result;
-   if(!Uri.TryCreate(text,UriKind.Absolute,out result)||!string.IsNullOrEmpty(result.UserInfo)||
-    !string.IsNullOrEmpty(result.Query)||!string.IsNullOrEmpty(result.Fragment)||result.AbsolutePath!="/"||
-    (result.Scheme!="https"&&!(result.Scheme=="http"&&(result.Host=="127.0.0.1"||
-    result.Host=="localhost"||result.Host=="[::1]"))))
-    throw new ArgumentException("Use an HTTPS server address, or http://127.0.0.1 for a local test.");
-   return result;
-  }
- }
- internal sealed class RemoteOptions {
-  internal const string ServiceAddress="https://relay-service.example";
-  public string Mode="local",Server=ServiceAddress,Username="",StationName="Mercury LUX";
-  public bool ModeConfigured;
-  internal static string PathName{get{return Path.Combine(AppSettings.SettingsDirectory,"remote.json");}}
-  internal static RemoteOptions Read(){
-   try{
-    if(!File.Exists(PathName))return new RemoteOptions();
-    RemoteOptions value=new JavaScriptSerializer().Deserialize<RemoteOptions>(File.ReadAllText(PathName));
-    if(value==null||(value.Mode!="local"&&value.Mode!="host"&&value.Mode!="remote"))return new RemoteOptions();
-    // Host and remote always count as configured; for local the stored flag is kept.
-    if(value.Mode=="host"||value.Mode=="remote")value.ModeConfigured=true;
-    return value;
-   }catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException||
-    ex is ArgumentException||ex is InvalidOperationException){return new RemoteOptions();}
-  }
-  internal void Save(){
-   // Written to a temporary file and swapped in, so an interrupted write leaves the previous file
-   // intact.
-   Directory.CreateDirectory(AppSettings.SettingsDirectory);string temp=PathName+".tmp";
-   File.WriteAllText(temp,RemoteJson.Encode(this),new UTF8Encoding(false));
-   if(File.Exists(PathName))File.Replace(temp,PathName,null);else File.Move(temp,PathName);
-  }
- }
- internal sealed class RemoteLogin {
-  internal string Token,StationId;
-  internal long Expires,PaidUntil;
- }
- internal static class RemoteSessionStore {
-  private sealed class SessionData {
-   public string Token,StationId,Username,Server;
-   public long Expires,PaidUntil;
-  }
-  static string SessionPath{get{return Path.Combine(AppSettings.SettingsDirectory,"remote-session.bin");}}
-  internal static void Save(RemoteOptions options,RemoteLogin login){
-   // Expires is in Unix milliseconds; a session without a token or already expired is not stored.
-   if(options==null||login==null||string.IsNullOrWhiteSpace(login.Token)||login.Expires<=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())return;
-   byte[] data=Encoding.UTF8.GetBytes(RemoteJson.Encode(new SessionData{Token=login.Token,StationId=login.StationId,
-    Username=options.Username,Server=options.Server,Expires=login.Expires,PaidUntil=login.PaidUntil}));
-   // Only the same Windows user can decrypt this.
-   byte[] encrypted=ProtectedData.Protect(data,null,DataProtectionScope.CurrentUser);
-   Directory.CreateDirectory(AppSettings.SettingsDirectory);string temp=SessionPath+".tmp";
-   try{
-    File.WriteAllBytes(temp,encrypted);
-    if(File.Exists(SessionPath))File.Replace(temp,SessionPath,null);else File.Move(temp,SessionPath);
-   }finally{Array.Clear(data,0,data.Length);Array.Clear(encrypted,0,encrypted.Length);if(File.Exists(temp))File.Delete(temp);}
-  }
-  internal static RemoteLogin Read(RemoteOptions options){
-   try{
-    if(options==null||!File.Exists(SessionPath))return null;
-    byte[] encrypted=File.ReadAllBytes(SessionPath),data;
-    data=ProtectedData.Unprotect(encrypted,null,DataProtectionScope.CurrentUser);
-    Array.Clear(encrypted,0,encrypted.Length);
-    try{
-     SessionData value=new JavaScriptSerializer().Deserialize<SessionData>(Encoding.UTF8.GetString(data));
-     // The session is dropped if the username or server has changed or it has expired; the server
-     // match ignores case, the username match does not.
-     if(value==null||value.Username!=options.Username||
-      !string.Equals(value.Server,options.Server,StringComparison.OrdinalIgnoreCase)||
-      value.Expires<=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()){Clear();return null;}
-     return new RemoteLogin{Token=value.Token,StationId=value.StationId,Expires=value.Expires,PaidUntil=value.PaidUntil};
-    }finally{Array.Clear(data,0,data.Length);}
-   }catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException||
-    ex is CryptographicException||ex is ArgumentException||ex is InvalidOperationException||
-    ex is System.Runtime.Serialization.SerializationException){
-    // Any unreadable or undecryptable session file is deleted.
-    Clear();return null;
-   }
-  }
-  internal static void Clear(){try{if(File.Exists(SessionPath))File.Delete(SessionPath);}
-   catch(IOException) {}catch(UnauthorizedAccessException) {}}
- }
- internal sealed class RemoteApi:IDisposable {
-  readonly HttpClient client;readonly Uri address;
-  internal RemoteApi(string server){
-   address=RemoteJson.BaseUri(server);
-   HttpClientHandler handler=new HttpClientHandler{SslProtocols=SslProtocols.Tls12};
-   client=new HttpClient(handler){Timeout=TimeSpan.FromSeconds(12)};
-  }
-  internal async Task<System.Collections.Generic.Dictionary<string,object>> Request(string path,object body=null,string token=null){
-   // Requests without a body are GET and the rest are POST; the path is resolved against the root
-   // address.
-   using(HttpRequestMessage request=new HttpRequestMessage(body==null?HttpMethod.Get:HttpMethod.Post,new Uri(address,path))){
-    if(token!=null)request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
-    if(body!=null)request.Content=new StringContent(RemoteJson.Encode(body),Encoding.UTF8,"application/json");
-    HttpResponseMessage response;
-    try{response=await client.SendAsync(request);}
-    catch(HttpRequestException ex){AppDiagnostics.Record("Remote API transport "+path,ex);
-     throw new IOException("Could not reach "+address.Host+". "+ex.GetBaseException().Message,ex);}
-    catch(TaskCanceledException ex){AppDiagnostics.Record("Remote API timeout "+path,ex);
-     throw new IOException("The request to "+address.Host+" timed out. Check the Internet connection and try again.",ex);}
-    using(response){
-     string text=await response.Content.ReadAsStringAsync();
-     if(text.Length>65536)throw new IOException("Server response is too large.");
-     System.Collections.Generic.Dictionary<string,object> value=RemoteJson.Decode(text);
-     // The body is parsed before the status is checked, so an error reply that is not JSON throws
-     // from the parser instead. An empty error body parses to null, and the reason phrase is shown.
-     if(!response.IsSuccessStatusCode)throw new IOException(value==null?response.ReasonPhrase:RemoteJson.Text(value,"error"));
-     return value;
+    // Persistent outbound WebSocket for operator and station roles. The UI thread never waits on the
+    // network: commands and telemetry are queued and transmitted by one background sender.
+    internal sealed class RemoteClient : IDisposable {
+        readonly ClientWebSocket socket = new ClientWebSocket();
+        readonly CancellationTokenSource stop = new CancellationTokenSource();
+        /// <summary>
+        /// Bounded to 32 entries. Queue uses TryAdd, so a full queue returns false at once and the
+        /// UI thread never blocks on a slow link.
+        /// </summary>
+        readonly BlockingCollection<string> outgoing = new BlockingCollection<string>(32);
+        /// <summary>
+        /// Continuations run asynchronously so code awaiting sign-in never runs inline on the
+        /// receive loop when "ready" arrives.
+        /// </summary>
+        readonly TaskCompletionSource<bool> ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        readonly ConcurrentDictionary<string, TaskCompletionSource<RemoteCommandResult>> commands = new ConcurrentDictionary<string, TaskCompletionSource<RemoteCommandResult>>();
+        readonly Stopwatch clock = Stopwatch.StartNew();
+        readonly object timeGate = new object();
+        Task connectTask, receiveTask, sendTask;
+        int cleanupScheduled, resourcesDisposed;
+        long serverTime; double serverStamp; int closed;
+        internal string Session { get; private set; }
+        internal event Action<Dictionary<string, object>> Message;
+        internal event Action<string> Lost;
+        internal volatile bool Connected;
+        internal long ServerNow {
+            // Extrapolates the last server time by the local time since it was received. For
+            // example, serverTime 1,000,000 ms stamped at 5.0 s and read at 7.25 s gives
+            // 1,002,250.
+            get { lock (timeGate) { long remote = serverTime; TimeSpan age = clock.Elapsed; return remote + (long)((age.TotalSeconds - serverStamp) * 1000); } }
+        }
+
+        internal Task Connect(RemoteOptions options, RemoteLogin login) {
+            Task pending = ConnectCore(options, login);
+            // Published so ScheduleCleanup can wait for connect to settle before disposing
+            // anything it uses.
+            Volatile.Write(ref connectTask, pending);
+            return pending;
+        }
+
+        async Task ConnectCore(RemoteOptions options, RemoteLogin login) {
+            UriBuilder b = new UriBuilder(RemoteJson.BaseUri(options.Server));
+            b.Scheme = b.Scheme == "https" ? "wss" : "ws"; b.Path = "/live";
+            socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(10);
+            // A 12 s budget covers the handshake. The limit is lifted right after, and the throw
+            // catches a timer that fired just as the connect completed.
+            stop.CancelAfter(TimeSpan.FromSeconds(12));
+            await socket.ConnectAsync(b.Uri, stop.Token); stop.CancelAfter(Timeout.InfiniteTimeSpan); stop.Token.ThrowIfCancellationRequested();
+            receiveTask = ReceiveLoop();
+            sendTask = Task.Run(delegate { return SendLoop(); });
+            Observe(receiveTask); Observe(sendTask);
+            Queue(new { type = "auth", token = login.Token, stationId = login.StationId, role = options.Mode });
+            // The delay shares the stop token, so a Fail during sign-in ends the wait early. Fail
+            // faults ready before it cancels, so the following await rethrows that fault.
+            if (await Task.WhenAny(ready.Task, Task.Delay(10000, stop.Token)) != ready.Task && !ready.Task.IsCompleted) throw new TimeoutException("Remote server did not complete sign-in.");
+            await ready.Task;
+        }
+
+        /// <summary>
+        /// Reading Exception marks a faulted loop as observed. Loop errors are already reported
+        /// through Fail.
+        /// </summary>
+        static void Observe(Task task) { task.ContinueWith(delegate(Task t) { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted); }
+
+        internal bool Queue(object message) {
+            // Once Fail has run, nothing more is accepted.
+            if (Volatile.Read(ref closed) != 0) return false;
+            return outgoing.TryAdd(RemoteJson.Encode(message));
+        }
+
+        internal async Task<RemoteCommandResult> Command(string command) {
+            if (!Connected) return new RemoteCommandResult(false, "Remote station connection is not active.");
+            string id = Guid.NewGuid().ToString();
+            TaskCompletionSource<RemoteCommandResult> result = new TaskCompletionSource<RemoteCommandResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // Registered before sending so an ack that arrives quickly still finds its waiter.
+            commands[id] = result;
+            try {
+                long now = ServerNow;
+                // The command is valid for 750 ms of server time from creation.
+                if (!Queue(new { type = "command", id, command, created = now, expires = now + 750, session = Session })) return new RemoteCommandResult(false, "Remote command queue is busy; wait a moment and retry.");
+                // The finally below removes the entry whether the command was acknowledged, timed
+                // out or failed.
+                if (await Task.WhenAny(result.Task, Task.Delay(2200)) != result.Task) return new RemoteCommandResult(false, "No confirmation arrived from the amplifier. Check that its PC is online and connected to the USB amplifier.");
+                return await result.Task;
+            } finally { TaskCompletionSource<RemoteCommandResult> ignored; commands.TryRemove(id, out ignored); }
+        }
+
+        async Task SendLoop() {
+            try { foreach (string json in outgoing.GetConsumingEnumerable(stop.Token)) {
+                byte[] payload = Encoding.UTF8.GetBytes(json);
+                await socket.SendAsync(new ArraySegment<byte>(payload), WebSocketMessageType.Text, true, stop.Token);
+            } } catch (Exception ex) { Fail(ex.Message); }
+        }
+
+        async Task ReceiveLoop() {
+            byte[] buffer = new byte[8192];
+            try { while (!stop.IsCancellationRequested) { using (MemoryStream ms = new MemoryStream()) {
+                WebSocketReceiveResult result; do {
+                    result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), stop.Token).ConfigureAwait(false);
+                    // Any non-text frame, including a close, ends the link.
+                    if (result.MessageType != WebSocketMessageType.Text) throw new IOException(result.CloseStatusDescription ?? "Remote connection closed.");
+                    ms.Write(buffer, 0, result.Count);
+                    // Reassembled messages are capped at 16384 bytes, two full buffer reads.
+                    if (ms.Length > 16384) throw new IOException("Remote message is too large.");
+                } while (!result.EndOfMessage);
+                Dictionary<string, object> data = RemoteJson.Decode(Encoding.UTF8.GetString(ms.ToArray()));
+                string type = RemoteJson.Text(data, "type");
+                // Both "ready" and "pong" resynchronise ServerNow.
+                if (type == "ready" || type == "pong") lock (timeGate) { serverTime = RemoteJson.Number(data, "serverTime"); serverStamp = clock.Elapsed.TotalSeconds; }
+                if (type == "ready") { Session = RemoteJson.Text(data, "session"); Connected = true; ready.TrySetResult(true); }
+                // A server error ends the loop and closes the client through Fail.
+                if (type == "error") throw new IOException(RemoteJson.Text(data, "error"));
+                TaskCompletionSource<RemoteCommandResult> waiter;
+                // Acks for unknown or already abandoned ids are ignored.
+                if (type == "ack" && commands.TryGetValue(RemoteJson.Text(data, "id"), out waiter)) waiter.TrySetResult(new RemoteCommandResult(RemoteJson.Flag(data, "ok"), RemoteJson.Text(data, "error")));
+                Action<Dictionary<string, object>> handler = Message; if (handler != null) handler(data);
+            } } } catch (Exception ex) { Fail(ex.Message); }
+        }
+
+        void Fail(string error) {
+            // Only the first caller proceeds; the other loop or Dispose may race here.
+            if (Interlocked.Exchange(ref closed, 1) != 0) return;
+            // Cancelling and aborting unblocks both the sender and the pending receive.
+            Connected = false; ready.TrySetException(new IOException(error)); stop.Cancel(); socket.Abort();
+            foreach (KeyValuePair<string, TaskCompletionSource<RemoteCommandResult>> waiter in commands) waiter.Value.TrySetResult(new RemoteCommandResult(false, error));
+            commands.Clear(); ScheduleCleanup();
+            Action<string> lost = Lost; if (lost != null) lost(error);
+        }
+
+        /// <summary>
+        /// Disposal waits for connect and both loops to finish, so no loop touches a disposed
+        /// socket, token or queue.
+        /// </summary>
+        void ScheduleCleanup() {
+            if (Interlocked.Exchange(ref cleanupScheduled, 1) != 0) return;
+            Task pending = Volatile.Read(ref connectTask);
+            if (pending == null) { DisposeResources(); return; }
+            pending.ContinueWith(delegate(Task ignored) {
+                Task receive = Volatile.Read(ref receiveTask), send = Volatile.Read(ref sendTask);
+                if (receive == null && send == null) { DisposeResources(); return; }
+                // Either loop may be missing if connect failed before starting it.
+                Task shutdown = receive == null ? send : send == null ? receive : Task.WhenAll(receive, send);
+                shutdown.ContinueWith(delegate(Task ignoredToo) { DisposeResources(); }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+            }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+        }
+
+        void DisposeResources() {
+            if (Interlocked.Exchange(ref resourcesDisposed, 1) != 0) return;
+            Message = null; Lost = null; outgoing.Dispose(); stop.Dispose(); socket.Dispose();
+        }
+
+        /// <summary>
+        /// Goes through Fail, so Lost reports "Remote disconnected" unless the link had already
+        /// closed.
+        /// </summary>
+        public void Dispose() { Fail("Remote disconnected"); }
     }
-   }
-  }
-  public void Dispose() {client.Dispose();}
- }
- internal sealed class RemoteCommandResult {
-  internal readonly bool Ok;internal readonly string Error;
-  internal RemoteCommandResult(bool ok,string error){Ok=ok;Error=error??"";}
- }
 }
