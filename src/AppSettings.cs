@@ -44,26 +44,26 @@ namespace JalneNo {
                 if (saved.Length > settings.Length) Array.Resize(ref settings, saved.Length);
                 Array.Copy(saved, settings, saved.Length);
             }
-            int port;
+            int number;
             // Index 1 must be 300–1,000,000. Indices 2 and 3 only need to be integers.
             foreach (int index in new[] { 1, 2, 3 })
-                if (!int.TryParse(settings[index], out port) ||
-                    (index == 1 && (port < 300 || port > 1000000))) settings[index] = defaults[index];
-            if (!int.TryParse(settings[26], out port) || port < 360 || port > 10000) settings[26] = defaults[26];
-            if (!int.TryParse(settings[27], out port) || port < 150 || port > 10000) settings[27] = defaults[27];
-            bool bool_value;
+                if (!int.TryParse(settings[index], out number) ||
+                    (index == 1 && (number < 300 || number > 1000000))) settings[index] = defaults[index];
+            if (!int.TryParse(settings[26], out number) || number < 360 || number > 10000) settings[26] = defaults[26];
+            if (!int.TryParse(settings[27], out number) || number < 150 || number > 10000) settings[27] = defaults[27];
+            bool flag;
             foreach (int index in new[] { 8, 9, 17, 21, 22, 28 })
-                if (!bool.TryParse(settings[index], out bool_value)) settings[index] = defaults[index];
+                if (!bool.TryParse(settings[index], out flag)) settings[index] = defaults[index];
 			// Older values are mapped to current names before the allowed-value check.
 			if (settings[18] == "CASCADE") settings[18] = "SSB";
 			if (settings[18] == "CW") settings[18] = "BARS";
 			if (settings[18] != "ANALOG" && settings[18] != "BARS" && settings[18] != "SSB") settings[18] = "BARS";
-            if (!int.TryParse(settings[19], out port) || port < 0 || port >= AnalogPowerMeter.ThemeCount)
+            if (!int.TryParse(settings[19], out number) || number < 0 || number >= AnalogPowerMeter.ThemeCount)
 				settings[19] = "0";
-			if (!int.TryParse(settings[20], out port) || port < 0 || port >= PowerBarMeter.ThemeCount)
+			if (!int.TryParse(settings[20], out number) || number < 0 || number >= PowerBarMeter.ThemeCount)
 				settings[20] = "0";
-			if (!int.TryParse(settings[23], out port) || port < 1 || port > 30) settings[23] = "10";
-			if (!int.TryParse(settings[24], out port) || port < 1 || port > 30) settings[24] = "5";
+			if (!int.TryParse(settings[23], out number) || number < 1 || number > 30) settings[23] = "10";
+			if (!int.TryParse(settings[24], out number) || number < 1 || number > 30) settings[24] = "5";
 			double level;
 			// Invariant culture, so "0.5" parses regardless of the regional decimal separator.
 			if (!double.TryParse(settings[25], NumberStyles.Float,

@@ -50,13 +50,13 @@ namespace JalneNo {
         }
 
         async Task ConnectCore(RemoteOptions options, RemoteLogin login) {
-            UriBuilder b = new UriBuilder(RemoteJson.BaseUri(options.Server));
-            b.Scheme = b.Scheme == "https" ? "wss" : "ws"; b.Path = "/live";
+            UriBuilder builder = new UriBuilder(RemoteJson.BaseUri(options.Server));
+            builder.Scheme = builder.Scheme == "https" ? "wss" : "ws"; builder.Path = "/live";
             socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(10);
             // A 12 s budget covers the handshake. The limit is lifted right after, and the throw
             // catches a timer that fired just as the connect completed.
             stop.CancelAfter(TimeSpan.FromSeconds(12));
-            await socket.ConnectAsync(b.Uri, stop.Token); stop.CancelAfter(Timeout.InfiniteTimeSpan); stop.Token.ThrowIfCancellationRequested();
+            await socket.ConnectAsync(builder.Uri, stop.Token); stop.CancelAfter(Timeout.InfiniteTimeSpan); stop.Token.ThrowIfCancellationRequested();
             receiveTask = ReceiveLoop();
             sendTask = Task.Run(delegate { return SendLoop(); });
             Observe(receiveTask); Observe(sendTask);

@@ -46,7 +46,7 @@ namespace JalneNo {
     for(int i=1;i<=30;i++) historyChoice.Items.Add(i+" s");
     // Index 4 is the 5 s entry.
     historyChoice.SelectedIndex=4;
-    historyChoice.SelectedIndexChanged+=(a,b)=>{Invalidate();if(HistoryChanged!=null)HistoryChanged(this,EventArgs.Empty);};
+    historyChoice.SelectedIndexChanged+=(sender,e)=>{Invalidate();if(HistoryChanged!=null)HistoryChanged(this,EventArgs.Empty);};
     Controls.Add(historyChoice);
     LayoutInputs();
   }

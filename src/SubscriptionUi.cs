@@ -71,7 +71,7 @@ namespace JalneNo {
         }
 
         void AddRow(string title, Control control, int top) {
-            Label l = new Label { Text = title, Bounds = new Rectangle(20, top + 3, 175, 27) }; rowLabels[title] = l; content.Controls.Add(l);
+            Label label = new Label { Text = title, Bounds = new Rectangle(20, top + 3, 175, 27) }; rowLabels[title] = label; content.Controls.Add(label);
             control.Bounds = new Rectangle(200, top, 335, 29); content.Controls.Add(control);
         }
 
@@ -87,27 +87,27 @@ namespace JalneNo {
         }
 
         /// <summary>
-        /// auth means "not signed in". It selects the credential layout, and authenticated selects
-        /// the mode-choice layout. The call-sign row is always hidden.
+        /// signedOut selects the credential layout, and authenticated selects the mode-choice
+        /// layout. The call-sign row is always hidden.
         /// </summary>
-        void UpdateMode() { RemoteOptions options = ReadOptions(); bool authenticated = SignedIn(options), auth = !authenticated;
-            username.Visible = password.Visible = auth;
-            rowLabels["Username"].Visible = rowLabels["Password"].Visible = auth;
+        void UpdateMode() { RemoteOptions options = ReadOptions(); bool authenticated = SignedIn(options), signedOut = !authenticated;
+            username.Visible = password.Visible = signedOut;
+            rowLabels["Username"].Visible = rowLabels["Password"].Visible = signedOut;
             station.Visible = rowLabels["Call Sign"].Visible = false; station.Enabled = false;
             modeLabel.Visible = modeChoice.Visible = authenticated; modePrompt.Visible = authenticated && modeChoice.SelectedIndex < 0;
-            help.Visible = auth; forgot.Visible = auth;
+            help.Visible = signedOut; forgot.Visible = signedOut;
             forgot.Location = new Point(200, 95);
-            subscribe.Visible = auth; manage.Visible = signOut.Visible = authenticated; connect.Visible = true;
-            connect.Text = auth ? "LOGIN" : "Connect"; signOut.Text = "Log out"; subscribe.Text = "Subscribe";
+            subscribe.Visible = signedOut; manage.Visible = signOut.Visible = authenticated; connect.Visible = true;
+            connect.Text = signedOut ? "LOGIN" : "Connect"; signOut.Text = "Log out"; subscribe.Text = "Subscribe";
             help.Text = "Sign in to continue, or subscribe to create an account and start remote access.";
             if (authenticated) state.Text = "Signed in · " + SubscriptionText();
             // Connect is disabled only when signed in with no mode chosen.
-            connect.Enabled = auth || modeChoice.SelectedIndex >= 0;
+            connect.Enabled = signedOut || modeChoice.SelectedIndex >= 0;
             connect.BackColor = connect.Enabled ? Color.FromArgb(0, 112, 186) : Color.FromArgb(24,34,40);
             connect.ForeColor = connect.Enabled ? Color.White : Color.Gray;
             connect.FlatStyle = FlatStyle.Flat; connect.UseVisualStyleBackColor = false;
             connect.FlatAppearance.BorderColor = connect.Enabled ? Color.DeepSkyBlue : Color.DimGray;
-            if (auth) { help.Bounds = new Rectangle(20, 218, 520, 38); state.Bounds = new Rectangle(20, 262, 520, 25); connect.Bounds = new Rectangle(20, 178, 250, 34); subscribe.Bounds = new Rectangle(280, 178, 260, 34); manage.Bounds = new Rectangle(20, 290, 260, 32); signOut.Bounds = new Rectangle(290, 290, 250, 32); ContentSize = new Size(560, 305); }
+            if (signedOut) { help.Bounds = new Rectangle(20, 218, 520, 38); state.Bounds = new Rectangle(20, 262, 520, 25); connect.Bounds = new Rectangle(20, 178, 250, 34); subscribe.Bounds = new Rectangle(280, 178, 260, 34); manage.Bounds = new Rectangle(20, 290, 260, 32); signOut.Bounds = new Rectangle(290, 290, 250, 32); ContentSize = new Size(560, 305); }
             else {
                 modeLabel.Bounds = new Rectangle(20, 18, 520, 24); modeChoice.Bounds = new Rectangle(20, 45, 520, 32); modePrompt.Bounds = new Rectangle(28, 47, 472, 28);
                 connect.Bounds = new Rectangle(180, 90, 200, 38);
