@@ -155,9 +155,9 @@ namespace JalneNo {
                     // is the baseline minus its own ascent, so both sizes share one baseline.
                     int x=(Width-total)/2,drainX=x,baseline=(int)Math.Round((Height-ascent-descent)/2f+ascent);
                     for(int i=0;i<count;i++){
-                        Font f=(i==1||i==4)?large:small;TextFormatFlags flags=TextFormatFlags.Default;
+                        Font f=(i==1||i==4)?large:small;
                         Color color=i==1||i==4?DisplayPalette.Reading(nightMode):ForeColor;
-                        TextRenderer.DrawText(e.Graphics,full[i],f,new Rectangle(i==5?drainX:x,baseline-PixelText.Ascent(f),Math.Max(1,segment[i]-spacer),Height*2),color,plain|flags);
+                        TextRenderer.DrawText(e.Graphics,full[i],f,new Rectangle(i==5?drainX:x,baseline-PixelText.Ascent(f),Math.Max(1,segment[i]-spacer),Height*2),color,plain);
                         // The "A" unit follows the real drain text width rather than the wider
                         // sample slot, so it stays next to the number.
                         if(i==4) drainX=x+TextRenderer.MeasureText(e.Graphics,full[i],f,Size.Empty,plain).Width+spacer;

@@ -58,7 +58,7 @@ internal static class MonitorArt {
       float baseline=row.Top+(row.Height-ascent-descent)/2+ascent;
       for (int i=0;i<labels.Length;i++) {
        float x=row.Left+columnWidth*i+(columnWidth-rowWidths[i])/2;
-       using(SolidBrush label=new SolidBrush(MonitorArt.Silver(night))){using(SolidBrush value=new SolidBrush(colors[i])){
+       using(SolidBrush label=new SolidBrush(Silver(night))){using(SolidBrush value=new SolidBrush(colors[i])){
         g.DrawString(labels[i],smallFont,label,x,baseline-AlignedIndicatorLabel.Ascent(smallFont,g.DpiY),format);x+=labelWidths[i]+gap;
         g.DrawString(values[i],largeFont,value,x,baseline-ascent,format);
         // This advances by the live value's width, which can be wider than its sample string.

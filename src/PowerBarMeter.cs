@@ -16,7 +16,7 @@ public sealed class PowerBarMeter : Control {
   new[]{Color.FromArgb(255,205,20),Color.FromArgb(255,130,0),Color.FromArgb(255,80,100),Color.FromArgb(255,20,35)}};
  public static int ThemeCount { get { return palettes.Length; } }
  public string ThemeName { get { return themeNames[themeIndex]; } }
- readonly Image scaleImage, emptyImage; readonly int nominalNightSegmentCount; readonly Bitmap[] themedImages=new Bitmap[5], themedEmptyImages=new Bitmap[5];
+ readonly Image scaleImage, emptyImage; readonly int nominalNightSegmentCount; readonly Bitmap[] themedImages=new Bitmap[ThemeCount], themedEmptyImages=new Bitmap[ThemeCount];
  int themeIndex; double level, peak; bool nightMode;
  public int ThemeIndex { get{return themeIndex;} set {
   // Wraps any integer into the theme range, so -1 becomes 4 with five themes.

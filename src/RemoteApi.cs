@@ -93,8 +93,8 @@ namespace JalneNo {
   internal static RemoteLogin Read(RemoteOptions options){
    try{
     if(options==null||!File.Exists(SessionPath))return null;
-    byte[] encrypted=File.ReadAllBytes(SessionPath),data;
-    data=ProtectedData.Unprotect(encrypted,null,DataProtectionScope.CurrentUser);
+    byte[] encrypted=File.ReadAllBytes(SessionPath);
+    byte[] data=ProtectedData.Unprotect(encrypted,null,DataProtectionScope.CurrentUser);
     Array.Clear(encrypted,0,encrypted.Length);
     try{
      SessionData value=new JavaScriptSerializer().Deserialize<SessionData>(Encoding.UTF8.GetString(data));

@@ -38,7 +38,7 @@ namespace JalneNo {
             // Extrapolates the last server time by the local time since it was received. For
             // example, serverTime 1,000,000 ms stamped at 5.0 s and read at 7.25 s gives
             // 1,002,250.
-            get { lock (timeGate) { long remote = serverTime; TimeSpan age = clock.Elapsed; return remote + (long)((age.TotalSeconds - serverStamp) * 1000); } }
+            get { lock (timeGate) return serverTime + (long)((clock.Elapsed.TotalSeconds - serverStamp) * 1000); }
         }
 
         internal Task Connect(RemoteOptions options, RemoteLogin login) {
@@ -71,7 +71,7 @@ namespace JalneNo {
         /// Reading Exception marks a faulted loop as observed. Loop errors are already reported
         /// through Fail.
         /// </summary>
-        static void Observe(Task task) { task.ContinueWith(delegate(Task t) { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted); }
+        static void Observe(Task task) { task.ContinueWith(delegate(Task t) { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted); }
 
         internal bool Queue(object message) {
             // Once Fail has run, nothing more is accepted.
@@ -93,7 +93,7 @@ namespace JalneNo {
                 // out or failed.
                 if (await Task.WhenAny(result.Task, Task.Delay(2200)) != result.Task) return new RemoteCommandResult(false, "No confirmation arrived from the amplifier. Check that its PC is online and connected to the USB amplifier.");
                 return await result.Task;
-            } finally { TaskCompletionSource<RemoteCommandResult> ignored; commands.TryRemove(id, out ignored); }
+            } finally { commands.TryRemove(id, out _); }
         }
 
         async Task SendLoop() {

@@ -136,8 +136,7 @@ namespace JalneNo {
    }
   }
   RectangleF DrawGraph(Graphics g,RectangleF r,PowerSample[] data,bool reflectedPlot,double maximum,Color color,Font font,Color silver){
-   float topLabel=0;
-   r=new RectangleF(r.X,r.Y+topLabel,r.Width,Math.Max(2f,r.Height-topLabel));
+   r=new RectangleF(r.X,r.Y,r.Width,Math.Max(2f,r.Height));
    using(Pen grid=new Pen(night?Color.FromArgb(49,16,13):Color.FromArgb(18,44,53))){
     for(int i=0;i<=10;i++){float x=r.Left+r.Width*i/10f;g.DrawLine(grid,x,r.Top,x,r.Bottom);}
     foreach(int value in reflectedPlot?new[]{0,25,50,125}:new[]{0,500,1000,1500}){

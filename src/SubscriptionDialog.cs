@@ -19,7 +19,7 @@ internal sealed class SubscriptionDialog : ChromeDialog {
   private readonly Label usernameLabel=new Label{Text="Username"};
   private readonly Label emailLabel=new Label{Text="Recovery email"};
   private readonly Label passwordLabel=new Label{Text="Password"};
-  private readonly Label accountNote=new Label{Text="You\'re signed in. This purchase will be added to your account.",ForeColor=Color.LightSkyBlue,BackColor=Color.FromArgb(22,32,38),Padding=new Padding(8,5,8,3)};
+  private readonly Label accountNote=new Label{Text="You're signed in. This purchase will be added to your account.",ForeColor=Color.LightSkyBlue,BackColor=Color.FromArgb(22,32,38),Padding=new Padding(8,5,8,3)};
   private readonly Label total=new Label{Text="USD 10 today, then USD 10 automatically every month until you cancel.",ForeColor=Color.White,BackColor=Color.FromArgb(22,32,38),Padding=new Padding(8,6,8,4)};
   private readonly Label paymentNote=new Label{Text="Secure checkout opens in PayPal. Cancel anytime in Manage Subscription."};
   private readonly Label status=new Label{ForeColor=Color.LightSkyBlue,AutoEllipsis=true};
@@ -315,7 +315,6 @@ internal sealed class SubscriptionManagementDialog : ChromeDialog {
       // A paidUntil of zero or less means no paid access and is shown as "--".
       var paid=login.PaidUntil<=0?"--":DateTimeOffset.FromUnixTimeMilliseconds(login.PaidUntil).ToLocalTime().ToString("yyyy-MM-dd HH:mm");
       var accountText="Account: " + RemoteJson.Text(account,"username") + "\nRemaining: " + Math.Ceiling(days).ToString() + (Math.Ceiling(days)==1?" day":" days") + "\nAccess until: " + paid;
-      summary.Text=accountText;
       var renewal=RemoteJson.Text(billing,"renewal");
       var nextBilling=RemoteJson.Text(billing,"nextBilling");
       // A nextBilling value that is not a date is shown as received.
