@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace JalneNo {
@@ -86,7 +87,7 @@ namespace JalneNo {
             // closing.
             FormClosed += delegate { currentPassword.Clear(); email.Clear(); };
         }
-        async System.Threading.Tasks.Task LoadAccount() {
+        async Task LoadAccount() {
             try {
                 using (RemoteApi api = new RemoteApi(options.Server)) {
                     Dictionary<string, object> snapshot = await api.Request("account", null, login.Token);
@@ -105,7 +106,7 @@ namespace JalneNo {
                 if (!IsDisposed) status.Text = ex.Message;
             }
         }
-        async System.Threading.Tasks.Task SaveCallSign() {
+        async Task SaveCallSign() {
             saveCallSign.Enabled = false;
             try {
                 using (RemoteApi api = new RemoteApi(options.Server)) {
@@ -126,7 +127,7 @@ namespace JalneNo {
                 if (!IsDisposed) saveCallSign.Enabled = true;
             }
         }
-        async System.Threading.Tasks.Task VerifyEmail() {
+        async Task VerifyEmail() {
             sendEmail.Enabled = false;
             try {
                 using (RemoteApi api = new RemoteApi(options.Server)) {

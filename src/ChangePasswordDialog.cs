@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace JalneNo {
@@ -42,7 +43,7 @@ namespace JalneNo {
         /// Local checks run in order and stop at the first failure, so only one message shows and
         /// no request is made.
         /// </summary>
-        async System.Threading.Tasks.Task Save() {
+        async Task Save() {
             if (string.IsNullOrWhiteSpace(current.Text)) { status.Text = "Enter your current password."; return; }
             // Length counts characters without trimming, so spaces count. 128 matches the boxes'
             // MaxLength and the hint text.

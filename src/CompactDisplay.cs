@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -195,13 +196,13 @@ namespace JalneNo {
     }
 
     internal static class PixelText {
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential,CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)]
         private struct TextMetric {public int Height,Ascent,Descent,InternalLeading,ExternalLeading,AverageWidth,MaximumWidth,Weight,Overhang,AspectX,AspectY;public char FirstChar,LastChar,DefaultChar,BreakChar;public byte Italic,Underlined,StruckOut,PitchAndFamily,CharacterSet;}
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] private static extern IntPtr CreateCompatibleDC(IntPtr dc);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] private static extern bool DeleteDC(IntPtr dc);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] private static extern IntPtr SelectObject(IntPtr dc, IntPtr item);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr item);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode)] private static extern bool GetTextMetrics(IntPtr dc, out TextMetric metric);
+        [DllImport("gdi32.dll")] private static extern IntPtr CreateCompatibleDC(IntPtr dc);
+        [DllImport("gdi32.dll")] private static extern bool DeleteDC(IntPtr dc);
+        [DllImport("gdi32.dll")] private static extern IntPtr SelectObject(IntPtr dc, IntPtr item);
+        [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr item);
+        [DllImport("gdi32.dll",CharSet=CharSet.Unicode)] private static extern bool GetTextMetrics(IntPtr dc, out TextMetric metric);
         /// <summary>
         /// Integer GDI metrics match what TextRenderer draws. They are cached per font name, point
         /// size and style.

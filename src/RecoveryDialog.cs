@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace JalneNo {
@@ -49,7 +50,7 @@ namespace JalneNo {
             FormClosed += delegate { password.Clear(); email.Clear(); };
         }
 
-        async System.Threading.Tasks.Task Send() {
+        async Task Send() {
             send.Enabled = false;
             try {
                 using (RemoteApi api = new RemoteApi(options.Server)) {

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -7,29 +9,28 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace JalneNo {
  internal static class RemoteJson {
   internal static string Encode(object value){
    return new JavaScriptSerializer().Serialize(value);
   }
-  internal static System.Collections.Generic.Dictionary<string,object> Decode(string value){
+  internal static Dictionary<string,object> Decode(string value){
    // Same 65536 limit that Request enforces before parsing.
    var serializer=new JavaScriptSerializer();serializer.MaxJsonLength=65536;
-   return serializer.Deserialize<System.Collections.Generic.Dictionary<string,object>>(value);
+   return serializer.Deserialize<Dictionary<string,object>>(value);
   }
-  internal static string Text(System.Collections.Generic.Dictionary<string,object> value,string key){
+  internal static string Text(Dictionary<string,object> value,string key){
    object item;
    return value.TryGetValue(key,out item)&&item!=null
-    ?Convert.ToString(item,System.Globalization.CultureInfo.InvariantCulture):"";
+    ?Convert.ToString(item,CultureInfo.InvariantCulture):"";
   }
-  internal static long Number(System.Collections.Generic.Dictionary<string,object> value,string key){
+  internal static long Number(Dictionary<string,object> value,string key){
    long result;
    // A missing or non-numeric field reads as 0.
    return long.TryParse(Text(value,key),out result)?result:0;
   }
-  internal static bool Flag(System.Collections.Generic.Dictionary<string,object> value,string key){
+  internal static bool Flag(Dictionary<string,object> value,string key){
    // A JSON true converts to "True", so boolean true and the string "true" both match.
    return Text(value,key).Equals("True",StringComparison.OrdinalIgnoreCase);
   }
@@ -122,7 +123,7 @@ namespace JalneNo {
    HttpClientHandler handler=new HttpClientHandler{SslProtocols=SslProtocols.Tls12};
    client=new HttpClient(handler){Timeout=TimeSpan.FromSeconds(12)};
   }
-  internal async Task<System.Collections.Generic.Dictionary<string,object>> Request(string path,object body=null,string token=null){
+  internal async Task<Dictionary<string,object>> Request(string path,object body=null,string token=null){
    // Requests without a body are GET and the rest are POST; the path is resolved against the root
    // address.
    using(HttpRequestMessage request=new HttpRequestMessage(body==null?HttpMethod.Get:HttpMethod.Post,new Uri(address,path))){
@@ -137,7 +138,7 @@ namespace JalneNo {
     using(response){
      string text=await response.Content.ReadAsStringAsync();
      if(text.Length>65536)throw new IOException("Server response is too large.");
-     System.Collections.Generic.Dictionary<string,object> value=RemoteJson.Decode(text);
+     Dictionary<string,object> value=RemoteJson.Decode(text);
      // The body is parsed before the status is checked, so an error reply that is not JSON throws
      // from the parser instead. An empty error body parses to null, and the reason phrase is shown.
      if(!response.IsSuccessStatusCode)throw new IOException(value==null?response.ReasonPhrase:RemoteJson.Text(value,"error"));

@@ -1,6 +1,6 @@
-using System;
 using System.Drawing;
 using System.IO.Ports;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace JalneNo {
@@ -51,7 +51,7 @@ namespace JalneNo {
         /// When the write failed, the dialog stays open with AppSettings.SaveWarning; the settings
         /// still apply for this session.
         /// </summary>
-        async System.Threading.Tasks.Task Save() {
+        async Task Save() {
             string[] settings = AppSettings.Read();
             settings[0] = port.Text.Trim(); settings[1] = baud.Text.Trim(); settings[18] = (string)style.SelectedItem; settings[10] = (string)unit.SelectedItem;
             AppSettings.Write(settings);

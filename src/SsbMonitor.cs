@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace JalneNo {
  internal sealed class SsbMonitor:Control{
-  readonly System.Windows.Forms.ComboBox historyChoice;
+  readonly ComboBox historyChoice;
   readonly TransmissionHistory history=new TransmissionHistory();
   string forward="--",reflected="--";
   double now;bool available,demo,night;
@@ -30,9 +30,9 @@ namespace JalneNo {
     SetStyle(ControlStyles.UserPaint|ControlStyles.ResizeRedraw|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);
     BackColor=Color.Black;
     AccessibleName="SSB Transmission Monitor";
-    historyChoice=new System.Windows.Forms.ComboBox{Name="ssbHistoryChoice",Font=inputFont,
-        DropDownStyle=ComboBoxStyle.DropDownList,DrawMode=System.Windows.Forms.DrawMode.OwnerDrawFixed,FlatStyle=FlatStyle.Flat,
-        BackColor=System.Drawing.Color.FromArgb(8,22,28),ForeColor=DisplayPalette.Caption(false),AccessibleName="SSB history duration"};
+    historyChoice=new ComboBox{Name="ssbHistoryChoice",Font=inputFont,
+        DropDownStyle=ComboBoxStyle.DropDownList,DrawMode=DrawMode.OwnerDrawFixed,FlatStyle=FlatStyle.Flat,
+        BackColor=Color.FromArgb(8,22,28),ForeColor=DisplayPalette.Caption(false),AccessibleName="SSB history duration"};
     historyChoice.DrawItem+=(sender,e)=>{
      bool selected=(e.State&DrawItemState.Selected)!=0;
      using(Brush brush=new SolidBrush(night
@@ -167,7 +167,7 @@ namespace JalneNo {
    };
    // The clip keeps points older than the window inside the plot; the finally restores the
    // caller's clip even if drawing throws.
-   System.Drawing.Drawing2D.GraphicsState saved=g.Save();g.SetClip(r);
+   GraphicsState saved=g.Save();g.SetClip(r);
    try{
    double previousTime=double.NaN;
    for(int index=0;index<data.Length;index++){

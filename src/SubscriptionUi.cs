@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace JalneNo {
     internal sealed class RemoteAccessDialog : ChromeDialog {
@@ -143,7 +144,7 @@ namespace JalneNo {
         /// <summary>
         /// On any failure Login is cleared, the message is shown and false is returned.
         /// </summary>
-        async System.Threading.Tasks.Task<bool> SignIn(bool register) { Busy(true); try { RemoteOptions options = ReadOptions();
+        async Task<bool> SignIn(bool register) { Busy(true); try { RemoteOptions options = ReadOptions();
                 using (RemoteApi api = new RemoteApi(options.Server)) { Dictionary<string, object> data = await api.Request(register ? "auth/register" : "auth/login", new { username = options.Username, password = password.Text }, null);
                     // The dialog may have closed during the request, so its controls are left
                     // alone.
@@ -163,7 +164,7 @@ namespace JalneNo {
                 : "Remote access active until " + DateTimeOffset.FromUnixTimeMilliseconds(Login.PaidUntil).ToLocalTime().ToString("yyyy-MM-dd") + ".";
         }
 
-        async System.Threading.Tasks.Task Apply() { string failure = null; try {
+        async Task Apply() { string failure = null; try {
                 // The mode must be explicitly selected before either SHARE or REMOTE CONTROL can be applied.
                 Options = ReadOptions();
                 if (Options.Mode == "local") {
@@ -203,17 +204,17 @@ namespace JalneNo {
         /// Runs synchronously because ShowDialog blocks; the Task only fits the async click
         /// handler.
         /// </summary>
-        System.Threading.Tasks.Task OpenSubscription() { RemoteOptions options = ReadOptions();
+        Task OpenSubscription() { RemoteOptions options = ReadOptions();
             using (SubscriptionDialog dialog = new SubscriptionDialog(options, SignedIn(options) ? Login : null)) {
                 DialogResult result = dialog.ShowDialog(this);
                 // A login produced by the dialog is adopted even if it was closed without OK.
                 if (dialog.Login != null) { Login = dialog.Login; loginUser = dialog.Username; loginServer = options.Server; username.Text = dialog.Username; station.Text = dialog.CallSign; password.Clear(); options.Username = dialog.Username; options.StationName = dialog.CallSign; options.Save(); RemoteSessionStore.Save(options, Login); state.Text = SubscriptionText(); UpdateMode(); }
                 if (result == DialogResult.OK && Login != null) state.Text = "Subscription confirmed. Choose a connection mode, then select Connect.";
             }
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
 
-        async System.Threading.Tasks.Task ShowSubscription() { try { RemoteOptions options = ReadOptions(); if (!SignedIn(options) && !await SignIn(false)) return;
+        async Task ShowSubscription() { try { RemoteOptions options = ReadOptions(); if (!SignedIn(options) && !await SignIn(false)) return;
                 // Managing the subscription neither changes nor applies the currently selected session mode.
                 using (SubscriptionManagementDialog dialog = new SubscriptionManagementDialog(options, Login)) dialog.ShowDialog(this);
                 if (IsDisposed) return;
@@ -226,7 +227,7 @@ namespace JalneNo {
         /// Logout errors are swallowed, so the local session is cleared even when the server is
         /// unreachable.
         /// </summary>
-        async System.Threading.Tasks.Task SignOut() { Busy(true); try { RemoteOptions options = ReadOptions(); if (SignedIn(options)) { try { using (RemoteApi api = new RemoteApi(options.Server)) await api.Request("auth/logout", new { }, Login.Token); } catch { } } RemoteSessionStore.Clear(); Login = null; loginUser = ""; loginServer = ""; state.Text = "Signed out."; UpdateMode(); } finally { if (!IsDisposed) Busy(false); } }
+        async Task SignOut() { Busy(true); try { RemoteOptions options = ReadOptions(); if (SignedIn(options)) { try { using (RemoteApi api = new RemoteApi(options.Server)) await api.Request("auth/logout", new { }, Login.Token); } catch { } } RemoteSessionStore.Clear(); Login = null; loginUser = ""; loginServer = ""; state.Text = "Signed out."; UpdateMode(); } finally { if (!IsDisposed) Busy(false); } }
     }
 
     internal static class SubscriptionUi {
