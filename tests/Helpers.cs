@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using JalneNo;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
