@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -102,8 +103,8 @@ namespace JalneNo.Tests {
         }
 
         /// <summary>A RemoteApi request run off the test's UI thread, so waiting on it cannot block its own continuation.</summary>
-        internal System.Threading.Tasks.Task<Dictionary<string, object>> Call(string path, object body, string token) { return Call(Server, path, body, token); }
-        internal static System.Threading.Tasks.Task<Dictionary<string, object>> Call(string server, string path, object body, string token) { return System.Threading.Tasks.Task.Run(async () => { using (RemoteApi api = new RemoteApi(server)) return await api.Request(path, body, token); }); }
+        internal Task<Dictionary<string, object>> Call(string path, object body, string token) { return Call(Server, path, body, token); }
+        internal static Task<Dictionary<string, object>> Call(string server, string path, object body, string token) { return Task.Run(async () => { using (RemoteApi api = new RemoteApi(server)) return await api.Request(path, body, token); }); }
 
         /// <summary>Registers an account through RemoteApi and returns its login.</summary>
         internal RemoteLogin Register(string username, string password = "correct horse battery") {
